@@ -70,13 +70,14 @@ public class DiagnosticsService
         var country = ip != null ? await CountryAsync(ip) ?? "" : "";
         bool isNl = country == "NL";
         bool changed = baselineIp != null && ip != null && !string.Equals(ip, baselineIp, StringComparison.OrdinalIgnoreCase);
-        int? nl = profileKey != "direct_all" ? await ClashDelayAsync("nl-xray") : null;
+        bool nlUsed = profileKey != "direct_all";
+        int? nl = nlUsed ? await ClashDelayAsync("nl-xray") : null;
 
         var problems = new List<string>();
         if (!tun) problems.Add("TUN-адаптер не поднят");
         if (ip == null) problems.Add("трафик не идёт: exit-IP не прочитать");
         else if (profileKey == "nl_all" && !isNl) problems.Add($"выход не в NL ({(country == "" ? "страна неизвестна" : country)})");
-        if (profileKey != "direct_all" && nl == null) problems.Add("NL-сервер не отвечает");
+        if (nlUsed && nl == null) problems.Add("NL-сервер не отвечает");
         var error = string.Join("; ", problems);
 
         var summary = ip == null ? "Туннель не работает: " + error
