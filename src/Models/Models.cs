@@ -94,13 +94,16 @@ public class VpnService
             if (proc.WaitForExit(3000))
             {
                 // The helper is a long-running process, so exiting within 3 seconds counts as a
-                // failed start whatever the exit code.
+                // failed start whatever the exit code. The timed wait does not wait for the output
+                // events, so the untimed one lets them finish before the text is read.
+                proc.WaitForExit();
                 var code = proc.ExitCode;
                 string err;
                 lock (sbErr) err = sbErr.ToString().Trim();
                 // When the helper printed nothing, the last 10 lines of sing-box.log in AppDir are
                 // used instead.
                 if (string.IsNullOrWhiteSpace(err)) err = TailLog(10);
+                proc.Dispose();
                 return (false, $"sing-box завершился сразу (код {code}). {err}");
             }
             Logger.Instance.Vpn($"sing-box запущен (PID {proc.Id})", LogLevel.Info);
