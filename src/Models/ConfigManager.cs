@@ -80,7 +80,7 @@ public class ConfigManager
         if (string.IsNullOrEmpty(raw)) return null;
         // Everything from the first '?' is dropped, so query parameters pasted with the link never
         // clash with the profile and exit added by BuildUrl.
-        var idx = raw!.IndexOf('?');
+        var idx = raw.IndexOf('?');
         return idx >= 0 ? raw[..idx] : raw;
     }
 
